@@ -6,7 +6,6 @@ using TorneTec.Hbc.Data.Management;
 using TorneTec.Hbc.Data.Helpers.RelationAccessor;
 using torneTec.Common.Foundation.BasicDataStructureInterfaces;
 using torneTec.EIF.GUI.Definitions.Interfaces;
-using torneTec.EIF.Object;
 using torneTec.EIF.Messages.Definitions;
 using torneTec.EIF.Messages.Definitions.Interfaces;
 
@@ -363,7 +362,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
       {
         if ( ifMainGUI == null )
         {
-          torneTec.EIF.Object.Object mainGUI = Object.CreateObject<torneTec.EIF.Object.Object>( "torneTec.EIF.MainGUI" );
+          torneTec.EIF.Object mainGUI = Object.CreateObject<torneTec.EIF.Object>( "torneTec.EIF.MainGUI" );
           ifMainGUI = mainGUI.GetInterface<IFMainGUI>();
         }
         ifMainGUI.ShowWaitCursor( true );
@@ -427,7 +426,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
           }
         case "torneTec_EIF_SWModule":
           {
-            torneTec.EIF.Object.Object objecApplRoot = Object.CreateObject<torneTec.EIF.Object.Object>( "torneTec.EIF.ApplRoot" );
+            torneTec.EIF.Object objecApplRoot = Object.CreateObject<torneTec.EIF.Object>( "torneTec.EIF.ApplRoot" );
             IObjectBase objNew = CreateClone( oldObj, false );
             IObjectBase objAppl = GetApplicationObject( parentNew );
             if ( datIsAddOnCode.GetValue( oldObj ) == false )

@@ -105,7 +105,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             relAddressable = this.dataKernel.DataAspect.GetRelationAccessor("torneTec_EIF_Addressable");
             relSymbol = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Symbol", this.Handle);
             relOccurrence = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_SWModule_Occurrence", this.Handle);
-            relOccurrenceInverse = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Datahandler_SWModule_OccurrenceInverse", this.Handle);
+            relOccurrenceInverse = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_SWModule_OccurrenceInverse", this.Handle);
             relMemory = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Memory", this.Handle);
             relApplication2Segment = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Datahandler_MIMETO_Segment", this.Handle);
             relApplication2SegmentCopy = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Datahandler_MIMETO_Segment_Copy", this.Handle);

@@ -2,12 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TorneTec.Hbc.Data;
 using TorneTec.Hbc.Data.Management;
-using TorneTec.Hbc.Data.FactsFramework.CommandParameterModel;
 using torneTec.Common.Foundation.BasicDataStructureInterfaces;
-using TorneTec.Hbc.Data.FactsFramework.ReadModel;
-using TorneTec.Hbc.Data.FactsFramework.WriteModel;
-using TorneTec.Hbc.Messages;
-using TorneTec.Hbc.Common.Wrapper;
 using TorneTec.Hbc.Data.Helpers.RelationAccessor;
 
 namespace torneTec.EIF.Datahandler.MIMETO.Configuration

@@ -5,7 +5,6 @@ using TorneTec.Hbc.Data;
 using TorneTec.Hbc.Data.Helpers.RelationAccessor;
 using TorneTec.Hbc.Data.Management;
 using torneTec.EIF.GUI.Definitions;
-using TorneTec.Hbc.Messaging;
 
 namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 {

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Collections.Generic;
 using torneTec.Common.Foundation.BasicDataStructures.Visitor;
-using torneTec.Common.Foundation.BasicDataStructures.Forest;
 using torneTec.Common.Foundation.BasicDataStructureInterfaces;
 using TorneTec.Hbc.Data.Management;
 using torneTec.Common.Foundation.GraphAlgorithms;

@@ -1,5 +1,4 @@
 using torneTec.Common.Foundation.BasicDataStructureInterfaces;
-using torneTec.Common.Foundation.BasicDataStructures.Forest;
 using torneTec.EIF.Dataobject.Definitions;
 using torneTec.EIF.Dataobject.Definitions.SWModule;
 using torneTec.EIF.GUI.Definitions;
