@@ -9,8 +9,6 @@ namespace Tests
     /// <summary>Copying library items into the project, and the filtered occurrence tree.</summary>
     public class CopyTests
     {
-        private const string Status = "torneTec_EIF_ConfigurationEntitiesTodSPACE_EIF_Cfg_Status";
-        private const string Original = "torneTec_EIF_Cfg_StatusTodSPACE_EIF_ConfigurationEntitiesOrig";
         private const string Segment = "torneTec_EIF_Datahandler_MIMETO_Segment";
 
         private const string ProjectSystem = @"
@@ -30,11 +28,6 @@ object addOn torneTec_EIF_SWModule BaseSystemName=GW IsAddOnCode=true
 object addOnData torneTec_EIF_Segment Name=.data Length=64 Flags=20
 object addOnCode torneTec_EIF_Segment Name=.code Flags=36 Length=";
 
-        private static IObjectBase OriginalOf(Host host, IObjectBase copy)
-        {
-            return host.Relation(Original).Children(host.Relation(Status).Children(copy).Single()).Single();
-        }
-
         [Fact]
         public void DroppingALibrarySystemOnTheRootCopiesItIntoTheProject()
         {
@@ -46,7 +39,7 @@ object addOnCode torneTec_EIF_Segment Name=.code Flags=36 Length=";
             var copy = projectSystemBase.TopNodes.Single();
             Assert.Equal("GW_A 1.2 GW 16000000 3", string.Join(" ", host.Value<string>(copy, "Name"), host.Value<string>(copy, "Version"),
                 host.Value<string>(copy, "BaseSystemName"), host.Value<uint>(copy, "CPUCrystalFrequency"), host.Value<uint>(copy, "Flags")));
-            Assert.Same(host["lib"], OriginalOf(host, copy));
+            Assert.Same(host["lib"], host.OriginalOf(copy));
             Assert.Equal("lib", Ids(host.Relation("LibrarySystemBase").TopNodes));
         }
 
@@ -68,7 +61,7 @@ link torneTec_EIF_SWModule_Occurrence init helper");
             Assert.Single(host.Relation(Status).Children(application));
             var nodes = host.Relation("ProjectApplications").Children(application).ToList();
             Assert.Equal(2, nodes.Count);
-            Assert.Same(host["core"], OriginalOf(host, nodes[0]));
+            Assert.Same(host["core"], host.OriginalOf(nodes[0]));
             var function = nodes[1];
             Assert.Equal(20ul, host.Value<ulong>(function, "Address"));
             var called = host.Relation("torneTec_EIF_SWModule_Occurrence").Children(function).Single();

@@ -125,8 +125,7 @@ object core torneTec_EIF_SWModule BaseSystemName=GW");
             Assert.True(projectSystemBase.Add(new IObjectBase[] { host["core"] }, host["old"], null).Succeeded);
 
             var copy = host.Relation("torneTec_EIF_SWModule").Children(host["application"]).Single();
-            var status = host.Relation("torneTec_EIF_ConfigurationEntitiesTodSPACE_EIF_Cfg_Status").Children(copy).Single();
-            Assert.Same(host["core"], host.Relation("torneTec_EIF_Cfg_StatusTodSPACE_EIF_ConfigurationEntitiesOrig").Children(status).Single());
+            Assert.Same(host["core"], host.OriginalOf(copy));
             Assert.True(host.Value<bool>(host["old"], "IsDeleted"));
         }
     }

@@ -8,16 +8,16 @@ namespace Tests
     /// <summary>The library and project trees.</summary>
     public class TreeTests
     {
-        private const string Status = "torneTec_EIF_ConfigurationEntitiesTodSPACE_EIF_Cfg_Status";
+        private const string Systems = @"
+object lib torneTec_EIF_TSystem BaseSystemName=GW
+object project torneTec_EIF_TSystem BaseSystemName=GW
+object status torneTec_EIF_Cfg_Status
+link " + Status + " project status";
 
         [Fact]
         public void LibrarySystemBaseListsOnlyLibrarySystems()
         {
-            var host = Load($@"
-object lib torneTec_EIF_TSystem BaseSystemName=GW
-object project torneTec_EIF_TSystem BaseSystemName=GW
-object status torneTec_EIF_Cfg_Status
-link {Status} project status
+            var host = Load(Systems + @"
 object noBase torneTec_EIF_TSystem");
 
             Assert.Equal("lib", Ids(host.Relation("LibrarySystemBase").TopNodes));
@@ -47,11 +47,7 @@ link torneTec_EIF_SWModule_Occurrence nested belowFunction");
         [Fact]
         public void ProjectSystemBaseListsProjectSystemsAndTheirApplications()
         {
-            var host = Load($@"
-object lib torneTec_EIF_TSystem BaseSystemName=GW
-object project torneTec_EIF_TSystem BaseSystemName=GW
-object status torneTec_EIF_Cfg_Status
-link {Status} project status
+            var host = Load(Systems + @"
 object application torneTec_EIF_Application
 link torneTec_EIF_Application project application");
             var projectSystemBase = host.Relation("ProjectSystemBase");
