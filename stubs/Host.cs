@@ -36,6 +36,8 @@ namespace TorneTec.Hbc.Data
     public class Host : IInitializationInfo
     {
         internal const string OccurrenceRelation = "torneTec_EIF_SWModule_Occurrence";
+        private const string SegmentRelation = "torneTec_EIF_Datahandler_MIMETO_Segment";
+        private const string CopyConfigRelation = "torneTec_EIF_CopyConfig";
 
         private readonly List<DataObject> objects = new List<DataObject>();
         private readonly Dictionary<string, DataObject> ids = new Dictionary<string, DataObject>();
@@ -43,6 +45,7 @@ namespace TorneTec.Hbc.Data
         private readonly Dictionary<string, Type> accessorTypes = new Dictionary<string, Type>();
         private readonly Dictionary<string, IRelationAccessor> accessors = new Dictionary<string, IRelationAccessor>();
         private readonly Dictionary<string, DataObject> metaObjects = new Dictionary<string, DataObject>();
+        private readonly Dictionary<string, ComputedRelation> entities = new Dictionary<string, ComputedRelation>();
         private int generated;
 
         public Host(string model)
@@ -108,11 +111,19 @@ namespace TorneTec.Hbc.Data
                     return new ComputedRelation(null, owner => Relocate(owner, lists[0], lists[1], lists[2]));
                 case "torneTec_EIF_Servicehandler_MIMETO_dsEcuService_ServiceCall":
                     return new ServiceCallRelation(this);
+                case "torneTec_EIF_Datahandler_MIMETO_Symbol_Relocated":
+                    return MovedCopies("torneTec_EIF_Symbol", args);
+                case "torneTec_EIF_Datahandler_MIMETO_Occurrence_Relocated":
+                    return MovedCopies(OccurrenceRelation, args);
+                case "torneTec_EIF_Datahandler_MIMETO_MemoryGOT_Relocated":
+                    return MovedCopies("torneTec_EIF_Memory", args);
+                case "torneTec_EIF_Datahandler_Configuration_Object_Original":
+                    return new ComputedRelation(null, x => Stored("torneTec_EIF_Cfg_StatusTodSPACE_EIF_ConfigurationEntitiesOrig")
+                        .Children(Stored("torneTec_EIF_ConfigurationEntitiesTodSPACE_EIF_Cfg_Status").Children(x).FirstOrDefault()));
             }
             if (name.EndsWith("Entities"))
             {
-                string entityType = name.Substring(0, name.Length - "Entities".Length);
-                return new ComputedRelation(() => objects.Where(o => o.EntityType == entityType).ToList<IObjectBase>(), null);
+                return Entities(name.Substring(0, name.Length - "Entities".Length));
             }
             if (name.EndsWith("Inverse"))
             {
@@ -130,16 +141,41 @@ namespace TorneTec.Hbc.Data
             return relation;
         }
 
+        /// <summary>The live objects of an entity type, in creation order; one relation per type.</summary>
+        private ComputedRelation Entities(string entityType)
+        {
+            if (!entities.TryGetValue(entityType, out var relation))
+            {
+                entities[entityType] = relation = new ComputedRelation(() => objects.Where(o => o.EntityType == entityType).ToList<IObjectBase>(), null);
+            }
+            return relation;
+        }
+
         internal DataObject Create(string entityType, string id = null)
         {
             var obj = new DataObject(id ?? "#" + ++generated, entityType);
             ids.Add(obj.Id, obj);
             objects.Add(obj);
+            Entities(entityType).RaiseChanged(obj);
             TransactionEnd();
             return obj;
         }
 
-        /// <summary>A stored value converted to T; unset strings read as "", other unset values as default(T).</summary>
+        /// <summary>A new object of the source's entity type with the source's values.</summary>
+        internal DataObject Copy(DataObject source)
+        {
+            var copy = Create(source.EntityType);
+            foreach (var value in source.Values)
+            {
+                copy.Values[value.Key] = value.Value;
+            }
+            return copy;
+        }
+
+        /// <summary>
+        /// A stored value converted to T; a value the object does not hold is read from its first addressable child.
+        /// Unset strings read as "", other unset values as default(T).
+        /// </summary>
         internal T Get<T>(IObjectBase obj, string name)
         {
             var dataObject = (DataObject)obj;
@@ -152,7 +188,8 @@ namespace TorneTec.Hbc.Data
                 "EntityTypeName" => dataObject.EntityType,
                 "ParentSWModule" => ParentSWModule(dataObject),
                 "IsDeleted" => dataObject.IsDeleted,
-                _ => dataObject.Values.GetValueOrDefault(name)
+                _ => dataObject.Values.TryGetValue(name, out var held) ? held
+                    : Get<object>(Stored("torneTec_EIF_Addressable").Children(dataObject).FirstOrDefault(), name)
             };
             if (value == null)
             {
@@ -171,6 +208,7 @@ namespace TorneTec.Hbc.Data
                 {
                     dataObject.IsDeleted = true;
                     objects.Remove(dataObject);
+                    Entities(dataObject.EntityType).RaiseChanged(dataObject);
                     foreach (var relation in storedRelations.Values)
                     {
                         relation.Unlink(dataObject);
@@ -190,7 +228,7 @@ namespace TorneTec.Hbc.Data
         }
 
         /// <summary>A SW module itself; for an occurrence, the nearest SW module above it.</summary>
-        private DataObject ParentSWModule(DataObject obj)
+        internal DataObject ParentSWModule(DataObject obj)
         {
             while (obj != null && obj.EntityType != "torneTec_EIF_SWModule")
             {
@@ -237,12 +275,35 @@ namespace TorneTec.Hbc.Data
                     segment.Values[name] = source.Values.GetValueOrDefault(name);
                 }
                 segment.Values["Address"] = address.Value;
-                Stored("torneTec_EIF_Datahandler_MIMETO_Segment").Add(segment, owner, null);
-                Stored("torneTec_EIF_CopyConfig").Add(segment, source, null);
+                Stored(SegmentRelation).Add(segment, owner, null);
+                Stored(CopyConfigRelation).Add(segment, source, null);
                 taken.Add(segment);
                 placed.Add(segment);
             }
             return placed;
+        }
+
+        /// <summary>
+        /// Copies each child of the module (among the arguments) in the relation under owner and below its source in CopyConfig.
+        /// A copy whose Address lies in one of the module's segments moves by the distance from that segment to its copy among owner's segments.
+        /// </summary>
+        private ComputedRelation MovedCopies(string relationName, object[] args)
+        {
+            var module = args.OfType<IObjectBase>().FirstOrDefault();
+            return new ComputedRelation(null, owner => Stored(relationName).Children(module).Cast<DataObject>().Select(source =>
+            {
+                var copy = Copy(source);
+                ulong address = Get<ulong>(source, "Address");
+                var segment = Stored(SegmentRelation).Children(module).FirstOrDefault(s => address >= Get<ulong>(s, "Address") && address < End(s));
+                var moved = Stored(SegmentRelation).Children(owner).Intersect(Stored(CopyConfigRelation).Children(segment)).FirstOrDefault();
+                if (moved != null)
+                {
+                    copy.Values["Address"] = address - Get<ulong>(segment, "Address") + Get<ulong>(moved, "Address");
+                }
+                Stored(relationName).Add(copy, owner, null);
+                Stored(CopyConfigRelation).Add(copy, source, null);
+                return (IObjectBase)copy;
+            }).ToList());
         }
 
         private ulong End(IObjectBase segment)
@@ -365,6 +426,11 @@ namespace TorneTec.Hbc.Data
         {
             return children?.Invoke(t) ?? base.Children(t);
         }
+
+        public void RaiseChanged(object changedObject)
+        {
+            RaiseEvent(changedObject);
+        }
     }
 
     /// <summary>Ordered parent → children links, kept by the host under a name.</summary>
@@ -455,7 +521,10 @@ namespace TorneTec.Hbc.Data
         }
     }
 
-    /// <summary>Puts a copy of a service call (same values and children) under the parent occurrence, before follower.</summary>
+    /// <summary>
+    /// Puts a copy of a service call (same values and children) under the parent occurrence, before follower,
+    /// and under the parent's SW module in the application services.
+    /// </summary>
     internal class ServiceCallRelation : RelationAccessorBase
     {
         private readonly Host host;
@@ -474,13 +543,10 @@ namespace TorneTec.Hbc.Data
             var occurrences = host.Stored(Host.OccurrenceRelation);
             foreach (DataObject service in eN)
             {
-                var copy = host.Create(service.EntityType);
-                foreach (var value in service.Values)
-                {
-                    copy.Values[value.Key] = value.Value;
-                }
+                var copy = host.Copy(service);
                 occurrences.Add(copy, parent, follower);
                 occurrences.Add(occurrences.Children(service), copy, null);
+                host.Stored("torneTec_EIF_ApplicationServices").Add(copy, host.ParentSWModule((DataObject)parent), null);
             }
             return Result.Success;
         }

@@ -25,16 +25,20 @@ link torneTec_EIF_Datahandler_MIMETO_Segment application ram rom
 object used torneTec_EIF_Segment Address=1000 Length=100 Flags=20
 link torneTec_EIF_Datahandler_MIMETO_Segment_Copy application used
 object addOn torneTec_EIF_SWModule BaseSystemName=GW IsAddOnCode=true
-object addOnData torneTec_EIF_Segment Name=.data Length=64 Flags=20
-object addOnCode torneTec_EIF_Segment Name=.code Flags=36 Length=";
+object addOnData torneTec_EIF_Segment Name=.data Address=100 Length=64 Flags=20
+object addOnCode torneTec_EIF_Segment Name=.code Address=200 Flags=36 Length=";
 
         [Fact]
         public void DroppingALibrarySystemOnTheRootCopiesItIntoTheProject()
         {
             var host = Load("object lib torneTec_EIF_TSystem Name=GW_A Version=1.2 BaseSystemName=GW CPUCrystalFrequency=16000000 Flags=3");
             var projectSystemBase = host.Relation("ProjectSystemBase");
+            int told = 0;
+            projectSystemBase.Changed += changed => told++;
 
             Assert.True(projectSystemBase.Add(new IObjectBase[] { host["lib"] }, null, null).Succeeded);
+
+            Assert.True(told > 0);
 
             var copy = projectSystemBase.TopNodes.Single();
             Assert.Equal("GW_A 1.2 GW 16000000 3", string.Join(" ", host.Value<string>(copy, "Name"), host.Value<string>(copy, "Version"),
@@ -49,7 +53,9 @@ object addOnCode torneTec_EIF_Segment Name=.code Flags=36 Length=";
             var host = Load(ProjectSystem + @"
 object core torneTec_EIF_SWModule BaseSystemName=GW
 object main torneTec_EIF_SWModule_Occurrence Flags=1 Address=10 IsFunction=true
-object init torneTec_EIF_SWModule_Occurrence Name=Core_Init Flags=1 Address=20 IsFunction=true IsForLibrary=true
+object init torneTec_EIF_SWModule_Occurrence Flags=1 Address=20
+object initFunction torneTec_EIF_Addressable Name=Core_Init IsFunction=true IsForLibrary=true
+link torneTec_EIF_Addressable init initFunction
 object helper torneTec_EIF_SWModule_Occurrence Flags=1 Address=30 IsFunction=true
 link torneTec_EIF_SWModule_Occurrence core main
 link torneTec_EIF_SWModule_Occurrence main init
@@ -64,6 +70,7 @@ link torneTec_EIF_SWModule_Occurrence init helper");
             Assert.Same(host["core"], host.OriginalOf(nodes[0]));
             var function = nodes[1];
             Assert.Equal(20ul, host.Value<ulong>(function, "Address"));
+            Assert.Equal("Core_Init", host.Value<string>(function, "Name"));
             var called = host.Relation("torneTec_EIF_SWModule_Occurrence").Children(function).Single();
             Assert.Equal(30ul, host.Value<ulong>(called, "Address"));
             Assert.Equal(new[] { "GUI.Configuration [0/1]: Adding function 'Core_Init' ...", "GUI.Configuration [1/1]: Adding Software Module finished." },
@@ -74,7 +81,11 @@ link torneTec_EIF_SWModule_Occurrence init helper");
         public void DroppingALibraryAddOnRelocatesItsSegments()
         {
             var host = Load(ProjectApplicationWithSegments + @"256
-link torneTec_EIF_Datahandler_MIMETO_Segment addOn addOnData addOnCode");
+link torneTec_EIF_Datahandler_MIMETO_Segment addOn addOnData addOnCode
+object symbol torneTec_EIF_Symbol Address=210
+object memory torneTec_EIF_Memory
+link torneTec_EIF_Symbol addOn symbol
+link torneTec_EIF_Memory addOn memory");
 
             Assert.True(host.Relation("ProjectSystemBase").Add(new IObjectBase[] { host["addOn"] }, host["project"], null).Succeeded);
 
@@ -82,6 +93,11 @@ link torneTec_EIF_Datahandler_MIMETO_Segment addOn addOnData addOnCode");
             var segments = host.Relation(Segment).Children(copy).ToList();
             Assert.Equal(new ulong[] { 1100, 5000 }, segments.Select(s => host.Value<ulong>(s, "Address")));
             Assert.Equal("addOnData addOnCode", Ids(segments.Select(s => host.Relation("torneTec_EIF_CopyConfigInverse").Children(s).Single())));
+            var symbol = host.Relation("torneTec_EIF_Symbol").Children(copy).Single();
+            Assert.Equal(5010ul, host.Value<ulong>(symbol, "Address"));
+            Assert.Equal("symbol", Ids(host.Relation("torneTec_EIF_CopyConfigInverse").Children(symbol)));
+            var memory = host.Relation("torneTec_EIF_Memory").Children(copy).Single();
+            Assert.Equal("memory", Ids(host.Relation("torneTec_EIF_CopyConfigInverse").Children(memory)));
         }
 
         [Fact]

@@ -35,6 +35,12 @@ object memory torneTec_EIF_Memory
 link torneTec_EIF_Symbol addOn symbol
 link torneTec_EIF_SWModule_Occurrence addOn addOnCall
 link torneTec_EIF_Memory addOn memory
+object lib torneTec_EIF_SWModule IsAddOnCode=true
+object libMemory torneTec_EIF_Memory
+link torneTec_EIF_Memory lib libMemory
+object addOnStatus torneTec_EIF_Cfg_Status
+link " + Status + @" addOn addOnStatus
+link torneTec_EIF_Cfg_StatusTodSPACE_EIF_ConfigurationEntitiesOrig addOnStatus lib
 object oldInit torneTec_EIF_SWModule_Occurrence Name=Init Flags=1
 object read torneTec_EIF_SWModule_Occurrence Name=read Flags=1
 object service torneTec_EIF_SWModule_Occurrence Name=Dem_SetEvent Flags=16 ServiceInstance=Dem ServiceID=7
@@ -68,10 +74,13 @@ link torneTec_EIF_SWModule_Occurrence newInit newRead newWrite";
             Assert.Equal(2010ul, host.Value<ulong>(host["symbol"], "Address"));
             Assert.Equal(9020ul, host.Value<ulong>(host["addOnCall"], "Address"));
             Assert.True(host.Value<bool>(host["memory"], "IsDeleted"));
+            var memory = host.Relation("torneTec_EIF_Memory").Children(host["addOn"]).Single();
+            Assert.Equal("libMemory", Ids(host.Relation("torneTec_EIF_CopyConfigInverse").Children(memory)));
             var occurrences = host.Relation("torneTec_EIF_SWModule_Occurrence");
             var newInitChildren = occurrences.Children(host["newInit"]).ToList();
             Assert.Equal(new[] { "read", "Dem_SetEvent", "write" }, newInitChildren.Select(o => host.Value<string>(o, "Name")));
             Assert.Equal("argument", Ids(occurrences.Children(newInitChildren[1])));
+            Assert.Same(newInitChildren[1], host.Relation("torneTec_EIF_ApplicationServices").Children(host["new"]).Single());
             Assert.Equal("addOn new", Ids(host.Relation("torneTec_EIF_SWModule").Children(host["application"])));
             Assert.True(host.Value<bool>(host["old"], "IsDeleted"));
         }
