@@ -106,12 +106,25 @@ link torneTec_EIF_Memory addOn memory");
             var host = Load(ProjectApplicationWithSegments + @"2000
 link torneTec_EIF_Datahandler_MIMETO_Segment addOn addOnData addOnCode");
 
-            host.Relation("ProjectSystemBase").Add(new IObjectBase[] { host["addOn"] }, host["project"], null);
+            Assert.False(host.Relation("ProjectSystemBase").Add(new IObjectBase[] { host["addOn"] }, host["project"], null).Succeeded);
 
             Assert.Empty(host.Relation("torneTec_EIF_SWModule").Children(host["application"]));
             Assert.Equal("addOn", Ids(host.Relation("torneTec_EIF_SWModuleEntities").TopNodes));
             Assert.Equal("Error GUI.Configuration: Software Module could not be added because some Segments could not be relocated.",
                 Object.CreateObject<ApplRoot>("torneTec.EIF.ApplRoot").Messages.Single());
+        }
+
+        [Fact]
+        public void AModuleThatTheAddOnsCannotMoveIntoIsNotAddedAndTheAddOnsStay()
+        {
+            var host = Load(ProjectApplicationWithSegments + @"64
+link torneTec_EIF_Datahandler_MIMETO_Segment addOn addOnData addOnCode
+link torneTec_EIF_SWModule application addOn
+object core torneTec_EIF_SWModule BaseSystemName=GW");
+
+            Assert.False(host.Relation("ProjectSystemBase").Add(new IObjectBase[] { host["core"] }, host["project"], null).Succeeded);
+
+            Assert.Equal("addOn", Ids(host.Relation("torneTec_EIF_SWModule").Children(host["application"])));
         }
 
         [Fact]

@@ -366,13 +366,17 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
           ifMainGUI = mainGUI.GetInterface<IFMainGUI>();
         }
         ifMainGUI.ShowWaitCursor( true );
+        IResult result = Result.Success;
         foreach ( IObjectBase obj in eN )
         {
-          DeepCopy( obj, null, parent, follower );
+          if ( DeepCopy( obj, null, parent, follower ) == null )
+          {
+            result = Result.Error;
+          }
         }
         ifMainGUI.ShowWaitCursor( false );
 
-        return Result.Success;
+        return result;
       }
       return Result.Error;
     }
@@ -470,7 +474,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
                 {
                   if ( relSWModuleReplace.Add( objNew, objAppl, objNew ).Succeeded == false )
                   {
-                    List<IObjectBase> enumSWModules = relApplicationToSWModule.Children( objAppl ).ToList();
+                    List<IObjectBase> enumSWModules = relApplicationToSWModule.Children( objAppl ).Where( sw => sw == objNew ).ToList();
                     for ( int i = 0; i < enumSWModules.Count; i++ )
                     {
                       datIsDeleted.SetValue( enumSWModules[i], true );

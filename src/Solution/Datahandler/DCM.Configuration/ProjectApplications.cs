@@ -38,7 +38,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
         {
             Handle = new Container("torneTec_EIF_Datahandler_Palladion", "");
             Handle.Add(typeof(Access), dataManagement);
-            Handle.Add("DataKernel", typeof(Access), dataManagement);
+            Handle.Add("DataKernel", typeof(Access), dataKernel);
 
             this.applicationsEntities = dataKernel.DataAspect.GetRelationAccessor("torneTec_EIF_ApplicationEntities");
             this.datEntityTypeName = dataKernel.DataAspect.GetDataAccessor<string>("EntityTypeName");

@@ -35,7 +35,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
             Handle = new Container("torneTec_EIF_Datahandler_Palladion_Configuration", "Handle handling configuration attempts");
             Handle.Add(typeof(TorneTec.Hbc.Data.Access), dataManagement);
-            Handle.Add("DataKenel", typeof(TorneTec.Hbc.Data.Access), dataKernel);
+            Handle.Add("DataKernel", typeof(TorneTec.Hbc.Data.Access), dataKernel);
 
             swMolduleEntities =
                 dataKernel.DataAspect.GetRelationAccessor("torneTec_EIF_SWModuleEntities");
