@@ -7,6 +7,9 @@ using System.Text;
 using torneTec.EIF.Messages.Definitions.Interfaces;
 using torneTec.EIF.Messages.Definitions;
 using System.Collections;
+using torneTec.EIF.Dataobject.Definitions.Application;
+using torneTec.EIF.Dataobject.Definitions.SWModule;
+using ApplicationFlags = torneTec.EIF.Dataobject.Definitions.Application.Flags;
 
 
 
@@ -181,7 +184,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                                 foreach (var exObj in exclusionObj)
                                 {
                                     var exSegs = this.relApplication2Segment.Children(exObj);
-                                    var segs = exSegs.Where(s => !compareTypeFunc(this.datFlags.GetValue(s), 1u));
+                                    var segs = exSegs.Where(s => !compareTypeFunc(this.datFlags.GetValue(s), (uint)ApplicationFlags.Original));
                                     foreach (var seg in segs)
                                     {
                                         var startAddressSeg = this.datAddress.GetValue(seg);
@@ -400,18 +403,18 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
             var segsAddon = this.relApplication2Segment.Children(objAddon);
             var allAddonSegs = this.relApplication2Segment.Children(objAddon);
-            var segsParentNew = this.relApplication2Segment.Children(newObj).Where(s => compareTypeFunc(this.datFlags.GetValue(s), 1u));
+            var segsParentNew = this.relApplication2Segment.Children(newObj).Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)ApplicationFlags.Original));
 
             var segsApp = this.relApplication2SegmentCopy.Children(parent);
             var segsAppCopy = segsApp.Except(exclusionSegmentsList);
 
-            var segsAppCopyROM = segsAppCopy.Where(s => compareTypeFunc(this.datFlags.GetValue(s), 20u));
-            var segsAddonCopy2 = allAddonSegs.Where(s => compareTypeFunc(this.datFlags.GetValue(s), 20u));
+            var segsAppCopyROM = segsAppCopy.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)CfgFlags.InnerSegment));
+            var segsAddonCopy2 = allAddonSegs.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)CfgFlags.InnerSegment));
             var romCountParameter = segsAddonCopy2.Count();
 
             if (romCountParameter > 0)
             {
-                var segsRomNew = segsParentNew.Where(s => compareTypeFunc(this.datFlags.GetValue(s), 16u));
+                var segsRomNew = segsParentNew.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)ApplicationFlags.InnerSegment));
                 IRelationAccessor copyRelationRom = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Datahandler_MIMETO_Segment_Relocated", this.Handle, segsAddonCopy2, segsRomNew, segsAppCopyROM);
                 var copiedParamsROM = copyRelationRom.Children(objAddon);
 
@@ -421,15 +424,15 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 }
             }
 
-            var segsAppCopyCode = segsAppCopy.Where(s => compareTypeFunc(this.datFlags.GetValue(s), 36u));
+            var segsAppCopyCode = segsAppCopy.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)CfgFlags.OuterSegment));
 
-            var segsCodeAddon = allAddonSegs.Where(s => compareTypeFunc(this.datFlags.GetValue(s), 36u));
+            var segsCodeAddon = allAddonSegs.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)CfgFlags.OuterSegment));
 
             var codeCountParameter = segsCodeAddon.Count();
 
             if (codeCountParameter > 0)
             {
-                var segsCodeNew = segsParentNew.Where(s => compareTypeFunc(this.datFlags.GetValue(s), 32u));
+                var segsCodeNew = segsParentNew.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)ApplicationFlags.OuterSegment));
 
                 IRelationAccessor copyRelationCode = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Datahandler_MIMETO_Segment_Relocated", this.Handle, segsCodeAddon, segsCodeNew, segsAppCopyCode);
 
@@ -566,7 +569,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
                 newSvcLocationInfo.parent = null;
 
-                if (f_checkInInterval(this.datFlags.GetValue(svcLocationInfo.parent), 1u))
+                if (f_checkInInterval(this.datFlags.GetValue(svcLocationInfo.parent), (uint)Occurrence.Flags.TypeFunctionPrototype))
                 {
                     searchResult = conventionalLocationSearch(newObj, svcLocationInfo, ref newSvcLocationInfo);
                 }
@@ -646,7 +649,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 
                 foreach (var service in children)
                 {
-                    if (f_checkHasBit(this.datFlags.GetValue(service), 16u))
+                    if (f_checkHasBit(this.datFlags.GetValue(service), (uint)Occurrence.Flags.TypeEvent))
                     {
                         if (!(serviceOcurrenceList.Any(s => this.datName.GetValue(s) == this.datName.GetValue(service) &&
                         this.datServiceInstance.GetValue(s) == this.datServiceInstance.GetValue(service) && this.datServiceID.GetValue(s) == this.datServiceID.GetValue(service)
@@ -738,8 +741,8 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
             var prevParentName = this.datName.GetValue(prevParent);
             var prevParentFlags = this.datFlags.GetValue(prevParent);
-            var children = this.relOccurrence.Children(obj).Where(s => compareTypeFunc(this.datFlags.GetValue(s), 1u) ||
-                                                                 compareTypeFunc(this.datFlags.GetValue(s), 128u));
+            var children = this.relOccurrence.Children(obj).Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)Occurrence.Flags.TypeFunctionPrototype) ||
+                                                                 compareTypeFunc(this.datFlags.GetValue(s), (uint)Occurrence.Flags.TypeInternalMethod));
 
             if (children.Any())
             {
@@ -913,11 +916,11 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             };
 
 
-            IList<IObjectBase> newChildrenContainer = newChildren.Where(o => compareTypeFunc(this.datFlags.GetValue(o), 16u) == false).ToList();           
+            IList<IObjectBase> newChildrenContainer = newChildren.Where(o => compareTypeFunc(this.datFlags.GetValue(o), (uint)Occurrence.Flags.TypeEvent) == false).ToList();           
         	IList<IObjectBase> oldChildrenContainer = new List<IObjectBase>();
             int searchIndex = 0;
 
-            if (compareTypeFunc(this.datFlags.GetValue(searchedObj), 16u) == true)
+            if (compareTypeFunc(this.datFlags.GetValue(searchedObj), (uint)Occurrence.Flags.TypeEvent) == true)
             {
                 oldChildrenContainer = oldChildren.ToList();
                 searchIndex = oldChildrenContainer.IndexOf(searchedObj);
@@ -928,7 +931,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                     for (int i = searchIndex; i < oldChildrenContainer.Count; ++i)
                     {
                         IObjectBase obj = oldChildrenContainer[i];
-                        if (compareTypeFunc(this.datFlags.GetValue(obj), 16u) == false)
+                        if (compareTypeFunc(this.datFlags.GetValue(obj), (uint)Occurrence.Flags.TypeEvent) == false)
                         {
                             searchedObj = obj;
                             break;
@@ -943,7 +946,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 }
             }
 
-            oldChildrenContainer = oldChildren.Where(o => compareTypeFunc(this.datFlags.GetValue(o), 16u) == false).ToList();
+            oldChildrenContainer = oldChildren.Where(o => compareTypeFunc(this.datFlags.GetValue(o), (uint)Occurrence.Flags.TypeEvent) == false).ToList();
             searchIndex = oldChildrenContainer.IndexOf(searchedObj);
 
 
