@@ -21,7 +21,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
         private TorneTec.Hbc.Data.Access dataKernel, dataManagement;
         private Container Handle;
-        private TorneTec.Hbc.Data.IRelationAccessor swMolduleEntities, relSWModuleToOccurrence,
+        private TorneTec.Hbc.Data.IRelationAccessor swModuleEntities, relSWModuleToOccurrence,
             relConfigurationEntitiesToStatus;
         private TorneTec.Hbc.Data.IDataAccessor<string> datEntityTypeName;
         private TorneTec.Hbc.Data.IDataAccessor<bool> datIsForLibrary;
@@ -37,7 +37,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             Handle.Add(typeof(TorneTec.Hbc.Data.Access), dataManagement);
             Handle.Add("DataKernel", typeof(TorneTec.Hbc.Data.Access), dataKernel);
 
-            swMolduleEntities =
+            swModuleEntities =
                 dataKernel.DataAspect.GetRelationAccessor("torneTec_EIF_SWModuleEntities");
             relSWModuleToOccurrence =
                 dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_SWModule_Occurrence", Handle);
@@ -48,7 +48,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             datIsForLibrary = dataManagement.DataAspect.GetDataAccessor<bool>("IsForLibrary");
 
             // register decorated Relation!
-            base.Decorated = swMolduleEntities;
+            base.Decorated = swModuleEntities;
 
             // define dependencies
             base.AddChangedDependency(relSWModuleToOccurrence);
@@ -62,7 +62,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
         {
             get
             {
-                return from obj in this.swMolduleEntities.TopNodes
+                return from obj in this.swModuleEntities.TopNodes
                        where relConfigurationEntitiesToStatus.Children(obj).FirstOrDefault() == null
                        select obj;
             }

@@ -77,13 +77,13 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
         private IEnumerable<IObjectBase> GetSWModuleOccurrences(IObjectBase t)
         {
             var occurrences = new List<IObjectBase>();
-            var applications = relApplicationToSWModule.Children(t);
+            var swModules = relApplicationToSWModule.Children(t);
 
-            foreach (var application in applications)
+            foreach (var swModule in swModules)
             {
-                if (!datIsAddOnCode.GetValue(application))
+                if (!datIsAddOnCode.GetValue(swModule))
                 {
-                    occurrences.AddRange(relSWModuleToOccurrence.Children(application));
+                    occurrences.AddRange(relSWModuleToOccurrence.Children(swModule));
                 }
             }
             

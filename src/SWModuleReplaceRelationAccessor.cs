@@ -167,18 +167,18 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 return Result.Error;
             }
 
-            foreach (var enitity in eN)
+            foreach (var entity in eN)
             {
-                if (this.datEntityTypeName.GetValue(enitity) == "torneTec_EIF_SWModule" && this.datIsAddOnCode.GetValue(enitity) == false)
+                if (this.datEntityTypeName.GetValue(entity) == "torneTec_EIF_SWModule" && this.datIsAddOnCode.GetValue(entity) == false)
                 {
                     if (this.datIsAddOnCode.GetValue(parent) == false)
                     {
-                        var segA = this.relApplication2Segment.Children(enitity);
-                        var oldAddonObj = this.relApplicationToSWModuleInverse.Children(this.datParentSWModule.GetValue(parent)).FirstOrDefault();
-                        if (oldAddonObj != null)
+                        var segsNew = this.relApplication2Segment.Children(entity);
+                        var parentAppl = this.relApplicationToSWModuleInverse.Children(this.datParentSWModule.GetValue(parent)).FirstOrDefault();
+                        if (parentAppl != null)
                         {
-                            var oldAddons = this.relApplicationToSWModule.Children(oldAddonObj);
-                            var exclusionObj = oldAddons.Where(o => this.datIsAddOnCode.GetValue(o) == false && o != parent);
+                            var swModules = this.relApplicationToSWModule.Children(parentAppl);
+                            var exclusionObj = swModules.Where(o => this.datIsAddOnCode.GetValue(o) == false && o != parent);
                             if (exclusionObj.Any())
                             {
                                 foreach (var exObj in exclusionObj)
@@ -190,7 +190,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                                         var startAddressSeg = this.datAddress.GetValue(seg);
                                         var endAddressSeg = startAddressSeg + this.datLength.GetValue(seg);
 
-                                        foreach (var segNew in segA)
+                                        foreach (var segNew in segsNew)
                                         {
                                             var startAddressNewObj = this.datAddress.GetValue(segNew);
                                             var endAddressNewObj = startAddressNewObj + this.datLength.GetValue(segNew);
@@ -298,7 +298,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
 
                 this.UpdateMovedSymbols(newSegList, addon);
-                this.UpdateMovedOcurrences(newSegList, addon);
+                this.UpdateMovedOccurrences(newSegList, addon);
 
 
 
@@ -317,7 +317,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 this.UpdateMovedGot(originalObject, addon);
             }
 
-            var trackingOccurences = new List<string>();
+            var trackingOccurrences = new List<string>();
 
             //Service location processing
             if (addonObj != newObj)
@@ -336,7 +336,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                         svcPathString.Append(this.datName.GetValue(svcPath[i]));
                         svcPathString.Append(" ");
                     }
-                    trackingOccurences.Add(svcPathString.ToString());
+                    trackingOccurrences.Add(svcPathString.ToString());
                     this.relOccurrence.Remove(svcInfo.previous, svcInfo.origservice);
                 }
 
@@ -369,7 +369,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
                     if (!result.Succeeded)
                     {
-                        SvcRelocateErrorMsg(svcInfo.previous, trackingOccurences[loopPos]);
+                        SvcRelocateErrorMsg(svcInfo.previous, trackingOccurrences[loopPos]);
                     }
                     this.datIsDeleted.SetValue(svcInfo.previous, true);
                     ++loopPos;
@@ -409,13 +409,13 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             var segsAppCopy = segsApp.Except(exclusionSegmentsList);
 
             var segsAppCopyROM = segsAppCopy.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)CfgFlags.InnerSegment));
-            var segsAddonCopy2 = allAddonSegs.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)CfgFlags.InnerSegment));
-            var romCountParameter = segsAddonCopy2.Count();
+            var segsRomAddon = allAddonSegs.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)CfgFlags.InnerSegment));
+            var romCountParameter = segsRomAddon.Count();
 
             if (romCountParameter > 0)
             {
                 var segsRomNew = segsParentNew.Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)ApplicationFlags.InnerSegment));
-                IRelationAccessor copyRelationRom = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Datahandler_MIMETO_Segment_Relocated", this.Handle, segsAddonCopy2, segsRomNew, segsAppCopyROM);
+                IRelationAccessor copyRelationRom = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Datahandler_MIMETO_Segment_Relocated", this.Handle, segsRomAddon, segsRomNew, segsAppCopyROM);
                 var copiedParamsROM = copyRelationRom.Children(objAddon);
 
                 if (copiedParamsROM.Count() != romCountParameter)
@@ -475,8 +475,8 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 {
                     if (f_checkInInterval(symbolAddress, segment.startAddress, segment.endAddress) == true)
                     {
-                        var newAddres = symbolAddress + (ulong)segment.offset;
-                        this.datAddress.SetValue(symbol, newAddres);
+                        var newAddress = symbolAddress + (ulong)segment.offset;
+                        this.datAddress.SetValue(symbol, newAddress);
                         break;
                     }
 
@@ -488,7 +488,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             return Result.Success;
         }
 
-        private IResult UpdateMovedOcurrences(IList<structSegmentsAddress> oldSegmentsInfo, IObjectBase segmentsParent)
+        private IResult UpdateMovedOccurrences(IList<structSegmentsAddress> oldSegmentsInfo, IObjectBase segmentsParent)
         {
 
             Func<ulong, ulong, ulong, bool> f_checkInInterval = (currentAddress, startAddress, endAddress) =>
@@ -505,18 +505,18 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             };
 
 
-            var ocurrences = this.relOccurrence.Children(segmentsParent);
+            var occurrences = this.relOccurrence.Children(segmentsParent);
 
-            foreach (var occurrence in ocurrences)
+            foreach (var occurrence in occurrences)
             {
-                var ocurranceAddress = this.datAddress.GetValue(occurrence);
+                var occurrenceAddress = this.datAddress.GetValue(occurrence);
 
                 foreach (var segment in oldSegmentsInfo)
                 {
-                    if (f_checkInInterval(ocurranceAddress, segment.startAddress, segment.endAddress) == true)
+                    if (f_checkInInterval(occurrenceAddress, segment.startAddress, segment.endAddress) == true)
                     {
-                        var newAddres = ocurranceAddress + (ulong)segment.offset;
-                        this.datAddress.SetValue(occurrence, newAddres);
+                        var newAddress = occurrenceAddress + (ulong)segment.offset;
+                        this.datAddress.SetValue(occurrence, newAddress);
                         break;
                     }
 
@@ -541,7 +541,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
         private IResult UpdateServices(IObjectBase prevObj, IObjectBase newObj, ref IList<structSvcLocationInfo> newServiceInfo)
         {
 
-            Func<uint, uint, bool> f_checkInInterval = (flagValue, flagType) =>
+            Func<uint, uint, bool> f_checkHasBit = (flagValue, flagType) =>
             {
                 if ((flagValue & flagType) == flagType)
                 {
@@ -569,7 +569,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
                 newSvcLocationInfo.parent = null;
 
-                if (f_checkInInterval(this.datFlags.GetValue(svcLocationInfo.parent), (uint)Occurrence.Flags.TypeFunctionPrototype))
+                if (f_checkHasBit(this.datFlags.GetValue(svcLocationInfo.parent), (uint)Occurrence.Flags.TypeFunctionPrototype))
                 {
                     searchResult = conventionalLocationSearch(newObj, svcLocationInfo, ref newSvcLocationInfo);
                 }
@@ -628,7 +628,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             return Result.Success;
         }
 
-        private IResult FindServices(IObjectBase obj, ref IList<IObjectBase> serviceOcurrenceList)
+        private IResult FindServices(IObjectBase obj, ref IList<IObjectBase> serviceOccurrenceList)
         {
             Func<uint, uint, bool> f_checkHasBit = (flagValue, flagType) =>
             {
@@ -651,16 +651,16 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 {
                     if (f_checkHasBit(this.datFlags.GetValue(service), (uint)Occurrence.Flags.TypeEvent))
                     {
-                        if (!(serviceOcurrenceList.Any(s => this.datName.GetValue(s) == this.datName.GetValue(service) &&
+                        if (!(serviceOccurrenceList.Any(s => this.datName.GetValue(s) == this.datName.GetValue(service) &&
                         this.datServiceInstance.GetValue(s) == this.datServiceInstance.GetValue(service) && this.datServiceID.GetValue(s) == this.datServiceID.GetValue(service)
                         && this.datAddress.GetValue(s) == this.datAddress.GetValue(service))))
                         {
-                            serviceOcurrenceList.Add(service);
+                            serviceOccurrenceList.Add(service);
                         }
                     }
                     else
                     {
-                        this.FindServices(service, ref serviceOcurrenceList);
+                        this.FindServices(service, ref serviceOccurrenceList);
                     }
 
                 }
@@ -682,7 +682,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             return Result.Success;
         }
 
-        private IResult FindParentMatch(IObjectBase obj, IObjectBase prevParent, IList<IObjectBase> serviceOcurrenceList)
+        private IResult FindParentMatch(IObjectBase obj, IObjectBase prevParent, IList<IObjectBase> serviceOccurrenceList)
         {
             Func<uint, uint, bool> f_checkHasBit = (flagValue, flagType) =>
             {
@@ -707,17 +707,17 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
                     if (this.datName.GetValue(service) == prevParentName && f_checkHasBit(this.datFlags.GetValue(service), prevParentFlags))
                     {
-                        serviceOcurrenceList.Add(service);
+                        serviceOccurrenceList.Add(service);
                     }
                     else
                     {
-                        this.FindParentMatch(service, prevParent, serviceOcurrenceList);
+                        this.FindParentMatch(service, prevParent, serviceOccurrenceList);
                     }
 
                 }
             }
 
-            if (serviceOcurrenceList.Count == 0)
+            if (serviceOccurrenceList.Count == 0)
             {
                 return Result.Error;
             }
@@ -844,12 +844,12 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                     var oldSvcPreviousOccurrences = parentNeighbors.Where(s => this.datName.GetValue(s) == oldSvcPreviousName && this.datFlags.GetValue(s) == oldSvcPreviousFlags);
                     if (oldSvcPreviousOccurrences.Any())
                     {
-                        var newOccurences = parentNeighbors.ToList();
+                        var newOccurrences = parentNeighbors.ToList();
                         IList<int> foundLocations = new List<int>();
-                        for (int i = 0; i < newOccurences.Count - 1; ++i)
+                        for (int i = 0; i < newOccurrences.Count - 1; ++i)
                         {
-                            if (oldSvcPreviousName == this.datName.GetValue(newOccurences[i]) && oldSvcPreviousFlags == this.datFlags.GetValue(newOccurences[i]) &&
-                                oldSvcFollowerName == this.datName.GetValue(newOccurences[i + 1]) && oldSvcFollowerFlags == this.datFlags.GetValue(newOccurences[i + 1]))
+                            if (oldSvcPreviousName == this.datName.GetValue(newOccurrences[i]) && oldSvcPreviousFlags == this.datFlags.GetValue(newOccurrences[i]) &&
+                                oldSvcFollowerName == this.datName.GetValue(newOccurrences[i + 1]) && oldSvcFollowerFlags == this.datFlags.GetValue(newOccurrences[i + 1]))
                             {
                                 foundLocations.Add(i + 1);
                             }
@@ -857,7 +857,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
                         if (foundLocations.Count == 1)
                         {
-                            newSvcLocation.follower = newOccurences[foundLocations.First()];
+                            newSvcLocation.follower = newOccurrences[foundLocations.First()];
                             searchResult = Result.Success;
                         }
                     }
@@ -878,11 +878,11 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             int listLength = parentList.Count;
 
             IEnumerable<IObjectBase> parentChildren = this.relOccurrence.Children(obj);
-            IEnumerable<IObjectBase> garbageVar0 = this.relOccurrence.Children(parentList.First());
+            IEnumerable<IObjectBase> oldParentChildren = this.relOccurrence.Children(parentList.First());
 
             for (int i = 1; i < parentList.Count; ++i)
             {
-                searchResult = this.findObjInChildren(parentList[i], garbageVar0, parentChildren, ref parentRecord);
+                searchResult = this.findObjInChildren(parentList[i], oldParentChildren, parentChildren, ref parentRecord);
 
                 if (!searchResult.Succeeded)
                 {
@@ -891,13 +891,13 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 else
                 {
                     parentChildren = this.relOccurrence.Children(parentRecord);
-                    garbageVar0 = this.relOccurrence.Children(parentList[i]);
+                    oldParentChildren = this.relOccurrence.Children(parentList[i]);
                 }
             }
 
 
             newSvcInfo.parent = parentRecord;
-            return this.findObjInChildren(oldSvcInfo.origservice, garbageVar0, parentChildren, ref newSvcInfo.follower);
+            return this.findObjInChildren(oldSvcInfo.origservice, oldParentChildren, parentChildren, ref newSvcInfo.follower);
         }
 
         private IResult findObjInChildren(IObjectBase searchedObj, IEnumerable<IObjectBase> oldChildren, IEnumerable<IObjectBase> newChildren, ref IObjectBase foundObj)
@@ -1001,9 +1001,9 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 {
                     iteratedTimes--;
                     frontObject = oldChildrenContainer[iteratedTimes];
-                    var testObj2 = this.datFlags.GetValue(frontObject);
+                    var nextFlags = this.datFlags.GetValue(frontObject);
 
-                    if (testFlags == testObj2)
+                    if (testFlags == nextFlags)
                     {
                         testCount++;
 
@@ -1012,7 +1012,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                     {
                         frontFlagsVal.Add(testFlags);
                         frontFlagsCount.Add(testCount);
-                        testFlags = testObj2;
+                        testFlags = nextFlags;
                         testCount = 1;
                         containerCount++;
                     }
@@ -1042,9 +1042,9 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 {
                     iteratedTimes++;
                     backObject = oldChildrenContainer[iteratedTimes];
-                    var testObj2 = this.datFlags.GetValue(backObject);
+                    var nextFlags = this.datFlags.GetValue(backObject);
 
-                    if (testFlags == testObj2)
+                    if (testFlags == nextFlags)
                     {
                         testCount++;
 
@@ -1053,7 +1053,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                     {
                         backFlagsVal.Add(testFlags);
                         backFlagsCount.Add(testCount);
-                        testFlags = testObj2;
+                        testFlags = nextFlags;
                         testCount = 1;
                         containerCount++;
                     }
@@ -1076,9 +1076,9 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 for (int i = 1; i < newChildrenContainer.Count; ++i)
                 {
                     frontObject = newChildrenContainer[i];
-                    var testObj2 = this.datFlags.GetValue(frontObject);
+                    var nextFlags = this.datFlags.GetValue(frontObject);
 
-                    if (testFlags == testObj2)
+                    if (testFlags == nextFlags)
                     {
                         testCount++;
                     }

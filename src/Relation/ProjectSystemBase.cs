@@ -328,7 +328,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
         }
 
         //BaseSystem name must be same
-        if ( datBaseSystemName.GetValue( obj ) != GetBaseSystemNameFromParentTSytem( parent ) )
+        if ( datBaseSystemName.GetValue( obj ) != GetBaseSystemNameFromParentTSystem( parent ) )
         {
           return Result.Error;
         }
@@ -430,13 +430,13 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
           }
         case "torneTec_EIF_SWModule":
           {
-            torneTec.EIF.Object objecApplRoot = Object.CreateObject<torneTec.EIF.Object>( "torneTec.EIF.ApplRoot" );
+            torneTec.EIF.Object objApplRoot = Object.CreateObject<torneTec.EIF.Object>( "torneTec.EIF.ApplRoot" );
             IObjectBase objNew = CreateClone( oldObj, false );
             IObjectBase objAppl = GetApplicationObject( parentNew );
             if ( datIsAddOnCode.GetValue( oldObj ) == false )
             {
               // Add the functions of the library software module
-              IFMessagesProgress ifMessagesProgress = objecApplRoot.GetInterface<IFMessagesProgress>();
+              IFMessagesProgress ifMessagesProgress = objApplRoot.GetInterface<IFMessagesProgress>();
               IEnumerable<IObjectBase> enumFunctions = relLibrarySWModules.Children( oldObj );
               int iProgressHandle = ifMessagesProgress.GetProgressHandle( "GUI.Configuration", enumFunctions.Count() );
               int iCurrent = 0;
@@ -450,7 +450,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
             }
             else if ( CreateMovedSegments( oldObj, objNew, objAppl ) == false )
             {
-              IFMessages ifMessages = objecApplRoot.GetInterface<IFMessages>();
+              IFMessages ifMessages = objApplRoot.GetInterface<IFMessages>();
               ifMessages.AddMessage( MessageType.Error, "GUI.Configuration", null, "Software Module could not be added because some Segments could not be relocated." );
               datIsDeleted.SetValue( objNew, true );
               objNew = null;
@@ -581,18 +581,18 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
         if ( parentAppl != null )
         {
           int count = 0;
-          IEnumerable<IObjectBase> rels = relApplicationToSWModule.Children( parentAppl );
+          IEnumerable<IObjectBase> swModules = relApplicationToSWModule.Children( parentAppl );
           bool isAddonCode = datIsAddOnCode.GetValue( obj );
-          foreach ( IObjectBase rel in rels )
+          foreach ( IObjectBase swModule in swModules )
           {
             //Multiple SWModules check for non AddOnCode
-            if ( datIsAddOnCode.GetValue( rel ) == false )
+            if ( datIsAddOnCode.GetValue( swModule ) == false )
             {
               count++;
             }
 
             //if dropped object was added with alias Check, we don't need to do any check so return
-            if ( obj == relStatusToOrigCfgEnt.Children( relCfgEntToStatus.Children( rel ).FirstOrDefault() ).FirstOrDefault() )
+            if ( obj == relStatusToOrigCfgEnt.Children( relCfgEntToStatus.Children( swModule ).FirstOrDefault() ).FirstOrDefault() )
             {
               return true;
             }
@@ -693,7 +693,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
     /// </summary>
     /// <param name="dropObj"></param>
     /// <returns></returns>
-    private string GetBaseSystemNameFromParentTSytem( IObjectBase dropObj )
+    private string GetBaseSystemNameFromParentTSystem( IObjectBase dropObj )
     {
       string objDropEntityType = datEntityTypeName.GetValue( dropObj );
       switch ( objDropEntityType )
@@ -708,10 +708,10 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
           }
           break;
         case "torneTec_EIF_SWModule":
-          IObjectBase orginalSW = datParentSWModule.GetValue( dropObj );
-          if ( orginalSW != null )
+          IObjectBase swModule = datParentSWModule.GetValue( dropObj );
+          if ( swModule != null )
           {
-            return datBaseSystemName.GetValue( orginalSW );
+            return datBaseSystemName.GetValue( swModule );
           }
           break;
         case "torneTec_EIF_SWModule_Occurrence":
