@@ -56,13 +56,12 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
         {
             get
             {
-                var systems =
+                return
                     from system in systemEntities.TopNodes
                     where
                         relConfigurationEntitiesToStatus.Children( system ).FirstOrDefault() == null &&
                         systemBase.GetValue( system ) != ""
                     select system;
-                return systems;
             }
         }
 

@@ -77,7 +77,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 filtersDict = ifGUILib.GetFilters() as Dictionary<torneTec.EIF.Dataobject.Definitions.SWModule.Occurrence.Flags,
                 torneTec.EIF.GUI.Definitions.FilterOptions>;
 
-                hasNamedChildren = (IRelationAccessor)(object)ifGUILib.GetFilterRelation();
+                hasNamedChildren = (IRelationAccessor)ifGUILib.GetFilterRelation();
 
                 return Enumerable.Empty<IObjectBase>();
             }

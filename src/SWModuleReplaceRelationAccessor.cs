@@ -225,8 +225,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
             IObjectBase addonObj = follower;
             IObjectBase newObj = eN.FirstOrDefault();
-            IObjectBase parentObj = parent;
-            IEnumerable<IObjectBase> oldParentAddons = this.relApplicationToSWModule.Children(parentObj).Where(s => this.datIsAddOnCode.GetValue(s) == true);
+            IEnumerable<IObjectBase> oldParentAddons = this.relApplicationToSWModule.Children(parent).Where(s => this.datIsAddOnCode.GetValue(s) == true);
             IList<structSvcLocationInfo> structSvcLocInfo = new List<structSvcLocationInfo>();
 
             var segsToReplace = new List<IObjectBase>();
@@ -249,13 +248,11 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 foreach (var segment in addonSegments)
                 {
                     var segRelation = this.relCopyConfigInverse.Children(segment).FirstOrDefault();
-                    var oldAddress = this.datAddress.GetValue(segRelation);
                     exclusionSegList.Add(segRelation);
                 }
-                var exclusionSegments = exclusionSegList;
 
                 
-                var result = UpdateMovedSegments(newObj, addon, parentObj, segsToReplace, null);
+                var result = UpdateMovedSegments(newObj, addon, parent, segsToReplace, null);
 
                 if (!result.Succeeded)
                 {
@@ -271,7 +268,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
                 foreach (var newSegment in this.relApplication2Segment.Children(addon).Where(s => this.datName.GetValue(s) != "OpcodeModification"))
                 {
-                    var oldSegment = exclusionSegments.Where(s => this.datName.GetValue(s).Equals(this.datName.GetValue(newSegment))).FirstOrDefault();
+                    var oldSegment = exclusionSegList.Where(s => this.datName.GetValue(s).Equals(this.datName.GetValue(newSegment))).FirstOrDefault();
                     var newOtherSegment = addonSegments.Where(s => this.datName.GetValue(s).Equals(this.datName.GetValue(newSegment))).FirstOrDefault();
                     this.relCopyConfig.Add(newSegment, oldSegment);
                     this.relCopyConfig.Remove(newSegment, newOtherSegment);
@@ -346,7 +343,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
 
 
-            var subaddons = this.relApplicationToSWModule.Children(parentObj);
+            var subaddons = this.relApplicationToSWModule.Children(parent);
             foreach (var subaddon in subaddons)
             {
                 this.datClearSWModuleSymbols.GetValue(subaddon);
@@ -401,7 +398,6 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             };
 
 
-            var segsAddon = this.relApplication2Segment.Children(objAddon);
             var allAddonSegs = this.relApplication2Segment.Children(objAddon);
             var segsParentNew = this.relApplication2Segment.Children(newObj).Where(s => compareTypeFunc(this.datFlags.GetValue(s), (uint)ApplicationFlags.Original));
 
@@ -530,7 +526,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
         private IResult UpdateMovedGot(IObjectBase originalObj, IObjectBase newObj)
         {
             var GOTrel = this.dataManagement.DataAspect.GetRelationAccessor("torneTec_EIF_Datahandler_MIMETO_MemoryGOT_Relocated", this.Handle, originalObj);
-            var GOTmemory = GOTrel.Children(newObj);
+            GOTrel.Children(newObj);
 
             return Result.Success;
         }
@@ -553,9 +549,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 }
             };
 
-            IList<IObjectBase> oldServicesObj = new List<IObjectBase>();
-            var oldServices = this.relServices.Children(prevObj);
-            oldServicesObj = oldServices.ToList();
+            IList<IObjectBase> oldServicesObj = this.relServices.Children(prevObj).ToList();
 
             foreach (var oldService in oldServicesObj)
             {
@@ -801,8 +795,6 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
         private IResult conventionalLocationSearch(IObjectBase obj, structSvcLocationInfo oldSvcLocation, ref structSvcLocationInfo newSvcLocation)
         {
-            IList<IObjectBase> oldParentInfo = new List<IObjectBase>();
-
             newSvcLocation.parent = null;
             newSvcLocation.previous = null;
             newSvcLocation.follower = null;
@@ -824,7 +816,6 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             var parentNeighbors = this.relOccurrence.Children(newSvcLocation.parent);
             var oldSvcFollowerName = this.datName.GetValue(oldSvcLocation.follower);
             var oldSvcFollowerFlags = this.datFlags.GetValue(oldSvcLocation.follower);
-            IList<IObjectBase> sameNameServiceList = new List<IObjectBase>();
 
             var sameNameList = parentNeighbors.Where(s => this.datName.GetValue(s) == oldSvcFollowerName && this.datFlags.GetValue(s) == oldSvcFollowerFlags);
             IResult searchResult = Result.Error;
@@ -874,8 +865,6 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
             IList<IObjectBase> parentList = new List<IObjectBase>();
             this.TrackServicePath(oldSvcInfo.origservice, ref parentList);
             parentList = parentList.Reverse().ToList();
-
-            int listLength = parentList.Count;
 
             IEnumerable<IObjectBase> parentChildren = this.relOccurrence.Children(obj);
             IEnumerable<IObjectBase> oldParentChildren = this.relOccurrence.Children(parentList.First());
@@ -951,7 +940,6 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
 
 
             string searchedObjName = this.datName.GetValue(searchedObj);
-            var searchedObAddress = this.datAddress.GetValue(searchedObj);
             uint searchedObjFlags = this.datFlags.GetValue(searchedObj);
 
             IObjectBase searchedObj2 = null;
@@ -991,8 +979,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 int containerCount = 0;
                 int iteratedTimes = searchIndex - 1;
                 var frontObject = oldChildrenContainer[iteratedTimes];
-                var testObj1 = this.datFlags.GetValue(frontObject);
-                uint testFlags = testObj1;
+                uint testFlags = this.datFlags.GetValue(frontObject);
                 uint testCount = 1;
 
 
@@ -1033,9 +1020,8 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration
                 int containerCount = 0;
                 int iteratedTimes = searchIndex + 1;
                 var backObject = oldChildrenContainer[iteratedTimes];
-                var testObj1 = this.datFlags.GetValue(backObject);
 
-                uint testFlags = testObj1;
+                uint testFlags = this.datFlags.GetValue(backObject);
                 uint testCount = 1;
 
                 while (iteratedTimes < oldChildrenContainer.Count - 1 && containerCount < 3)

@@ -175,7 +175,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
     {
       get
       {
-        IEnumerable<IObjectBase> enumAdHoc = relProjectOccurrences.TopNodes;
+        _ = relProjectOccurrences.TopNodes;
         return systemEntities.TopNodes.Where( obj => relCfgEntToStatus.Children( obj ).FirstOrDefault() != null );
       }
     }
@@ -425,8 +425,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
       {
         case "torneTec_EIF_TSystem":
           {
-            IObjectBase newObj = CreateClone( oldObj, false );
-            return newObj;
+            return CreateClone( oldObj, false );
           }
         case "torneTec_EIF_SWModule":
           {
@@ -655,7 +654,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
           }
           else
           {
-            objAppl = GetApplicationObject( dropObj );
+            GetApplicationObject( dropObj );
             return null;
           }
 
@@ -751,14 +750,12 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
           datName.SetValue( retObj, datName.GetValue( srcObj ) );
           datVersion.SetValue( retObj, datVersion.GetValue( srcObj ) );
           datBaseSystemName.SetValue( retObj, datBaseSystemName.GetValue( srcObj ) );
-          bool isAddOnCode = datIsAddOnCode.GetValue( srcObj );
-          datIsAddOnCode.SetValue( retObj, isAddOnCode ); //add on code is flase by creation default
+          datIsAddOnCode.SetValue( retObj, datIsAddOnCode.GetValue( srcObj ) ); //add on code is flase by creation default
           datPackage.SetValue( retObj, datPackage.GetValue( srcObj ) );
           break;
         case "torneTec_EIF_SWModule_Occurrence":
           {
-            IObjectBase retObjOccurrence;
-            retObjOccurrence = genSWModuleOccurrence.Generate();
+            IObjectBase retObjOccurrence = genSWModuleOccurrence.Generate();
             datAddress.SetValue( retObjOccurrence, datAddress.GetValue( srcObj ) );
             datFlags.SetValue( retObjOccurrence, datFlags.GetValue( srcObj ) );
 
@@ -855,7 +852,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
     private bool CreateMovedSymbols( IObjectBase origSWModule, IObjectBase newSWModule )
     {
       IRelationAccessor relSWModuleSymbolRelocated = dataManagement.DataAspect.GetRelationAccessor( "torneTec_EIF_Datahandler_MIMETO_Symbol_Relocated", Handle, origSWModule );
-      IEnumerable<IObjectBase> enumRelocatedSymbols = relSWModuleSymbolRelocated.Children( newSWModule );
+      relSWModuleSymbolRelocated.Children( newSWModule );
 
       return true;
     }
@@ -863,7 +860,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
     private bool CreateMovedOccurrences( IObjectBase origSWModule, IObjectBase newSWModule )
     {
       IRelationAccessor relOccurrenceRelocated = dataManagement.DataAspect.GetRelationAccessor( "torneTec_EIF_Datahandler_MIMETO_Occurrence_Relocated", Handle, origSWModule );
-      IEnumerable<IObjectBase> enumRelocatedOccurrences = relOccurrenceRelocated.Children( newSWModule );
+      relOccurrenceRelocated.Children( newSWModule );
 
       return true;
     }
@@ -871,7 +868,7 @@ namespace torneTec.EIF.Datahandler.MIMETO.Configuration.Relation
     private bool CreateGOTMemory( IObjectBase origSWModule, IObjectBase newSWModule )
     {
       IRelationAccessor relMemoryGOTRelocated = dataManagement.DataAspect.GetRelationAccessor( "torneTec_EIF_Datahandler_MIMETO_MemoryGOT_Relocated", Handle, origSWModule );
-      IEnumerable<IObjectBase> enumRelocatedMemory = relMemoryGOTRelocated.Children( newSWModule );
+      relMemoryGOTRelocated.Children( newSWModule );
 
       return true;
     }
